@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Wc3gymnasium
+{
+    public partial class App : Application
+    {
+    }
+}
