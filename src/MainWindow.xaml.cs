@@ -178,8 +178,8 @@ namespace Wc3Gymnasium
         {
             if (sender is TextBlock tb)
             {
-                string clickedFolder = tb.Text;
-                DisplayFileContent(clickedFolder);
+                string fileName = tb.Text;
+                DisplayFileContent(fileName);
             }
         }
 
